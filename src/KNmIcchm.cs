@@ -160,21 +160,21 @@ namespace KNmIcchmBD
         }
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            object[] MData;
-            // Any non-DBNull value is cast straight to object[], so a scalar Data raises
-            // InvalidCastException, which the catch-all turns into a COMException. DBNull becomes
-            // { "" }.
-            if (!(Data is System.DBNull))
-            {
-                MData = (Object[])Data;
-
-            }
-            else
-            {
-                MData = new object[] { "" };
-            }
+            object[] MData = null;
             try
             {
+                // Any non-DBNull value is cast straight to object[], so a scalar Data raises
+                // InvalidCastException, which the catch-all turns into a COMException. DBNull becomes
+                // { "" }.
+                if (!(Data is System.DBNull))
+                {
+                    MData = (Object[])Data;
+
+                }
+                else
+                {
+                    MData = new object[] { "" };
+                }
                 return com.AS_DataRequest(ProviderName, MData);
             }
             catch (FaultException e)

@@ -617,13 +617,14 @@ namespace KNmIcchmBD
 
         /// <summary>
         /// Both arguments are kept so InicializaServer can rebuild the channel later. Each call
-        /// replaces com without closing the previous channel.
+        /// first releases the previous channel through Dispose.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             //respaldo
             g_valueA = valueA;
             g_valueB = valueB;
+            Dispose();
 
             ServiceWrapper<IKNmIcchmWCF> genericService = new ServiceWrapper<IKNmIcchmWCF>(valueA, valueB);
             // The contract uses SessionMode.Required, so server-side session state, including the

@@ -11,7 +11,7 @@ namespace KNmIcchmBD
     [ComVisible(true)]
     public interface IKNmIcchm
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -41,8 +41,8 @@ namespace KNmIcchmBD
         object g_data_in;
         object g_data_out;
         string g_Txterror;
-        string g_valueA;
-        string g_valueB;
+        string g_host;
+        string g_port;
 
         public KNmIcchm() { }
 
@@ -600,12 +600,12 @@ namespace KNmIcchmBD
         /// <summary>
         /// Re-creates the channel from the last Set_Appserver arguments and replays the last
         /// ProgramLogin input, so it only works after both have been called once; otherwise
-        /// g_valueA, g_valueB and g_data_in are still null. A login result of 1 is treated as
+        /// g_host, g_port and g_data_in are still null. A login result of 1 is treated as
         /// failure and raised as a COMException carrying the server's error text.
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             // ProgramLogin here runs through the public wrapper, so a communication or timeout
             // failure during re-login returns 0 instead of throwing, and the retry that follows
             // goes ahead on the new channel.
@@ -619,14 +619,14 @@ namespace KNmIcchmBD
         /// Both arguments are kept so InicializaServer can rebuild the channel later. Each call
         /// first releases the previous channel through Dispose.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
             //respaldo
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             Dispose();
 
-            ServiceWrapper<IKNmIcchmWCF> genericService = new ServiceWrapper<IKNmIcchmWCF>(valueA, valueB);
+            ServiceWrapper<IKNmIcchmWCF> genericService = new ServiceWrapper<IKNmIcchmWCF>(host, port);
             // The contract uses SessionMode.Required, so server-side session state, including the
             // login, belongs to this channel; a new channel needs ProgramLogin again before other
             // calls work.

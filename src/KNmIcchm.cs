@@ -129,11 +129,11 @@ namespace KNmIcchmBD
             }
             try
             {
-                object MiVariable = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref MParams, ref OwnerData);
+                object Result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref MParams, ref OwnerData);
                 // Params is reset to an empty string after the call, so any values the service
                 // sends back in MParams are never passed on to the caller.
                 Params = "";
-                return MiVariable;
+                return Result;
             }
             catch (FaultException e)
             {
@@ -142,16 +142,16 @@ namespace KNmIcchmBD
             catch (CommunicationException)
             {
                 InicializaServer();
-                object MiVariable = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref MParams, ref OwnerData);
+                object Result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref MParams, ref OwnerData);
                 Params = "";
-                return MiVariable;
+                return Result;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
-                object MiVariable = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref MParams, ref OwnerData);
+                object Result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref MParams, ref OwnerData);
                 Params = "";
-                return MiVariable;
+                return Result;
             }
             catch (Exception e)
             {

@@ -443,9 +443,8 @@ namespace KNmIcchmBD
         {
             try
             {
-                object[] MpArrPrograma = (object[])pDataIN;
-                int sw = com.GenerarRMT(MpArrPrograma);
-                return sw;
+                object[] MpDataIN = (object[])pDataIN;
+                return com.GenerarRMT(MpDataIN);
             }
             catch (FaultException e)
             {

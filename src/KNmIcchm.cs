@@ -625,11 +625,10 @@ namespace KNmIcchmBD
             g_port = port;
             Dispose();
 
-            ServiceWrapper<IKNmIcchmWCF> genericService = new ServiceWrapper<IKNmIcchmWCF>(host, port);
             // The contract uses SessionMode.Required, so server-side session state, including the
             // login, belongs to this channel; a new channel needs ProgramLogin again before other
             // calls work.
-            com = genericService.Channel;
+            com = new ServiceWrapper<IKNmIcchmWCF>(host, port).Channel;
         }
         void OnChannelFaulted(object sender, EventArgs e)
         {
